@@ -264,6 +264,7 @@ namespace DocxConverter
 
                         WmlToHtmlConverterSettings settings = new WmlToHtmlConverterSettings
                         {
+                            PageTitle = pageTitle,
                             FabricateCssClasses = true,
                             RestrictToSupportedLanguages = false,
                             RestrictToSupportedNumberingFormats = false,
