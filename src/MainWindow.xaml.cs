@@ -609,7 +609,7 @@ namespace DocxConverter
         {
             HttpClient client = new HttpClient();
             string strQuery = "?slm_action=slm_check&secret_key=YOUR_SECRET_KEY" + "&license_key=" + licenseKey ?? "";
-            var ret = client.GetStringAsync("https://license.example/" + strQuery);
+            var ret = client.GetStringAsync(Properties.Settings.Default.myLicenseServer + strQuery);
             ret.Wait();
 
             var strJson = ret.Result;

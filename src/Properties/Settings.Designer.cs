@@ -175,5 +175,14 @@ namespace DocxConverter.Properties {
                 this["myFolderPath"] = value;
             }
         }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://license.example/")]
+        public string myLicenseServer {
+            get {
+                return ((string)(this["myLicenseServer"]));
+            }
+        }
     }
 }
