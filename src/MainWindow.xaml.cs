@@ -389,7 +389,7 @@ namespace DocxConverter
                     }
                 }
             }
-            catch (IOException ex)
+            catch (Exception ex)
             {
                 MessageBox.Show(ex.Message, "警告");
                 return "";
