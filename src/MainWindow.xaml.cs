@@ -47,10 +47,8 @@ namespace DocxConverter
             this.Top = Properties.Settings.Default.myTop;
             this.Width = Properties.Settings.Default.myWidth;
             this.Height = Properties.Settings.Default.myHeight;
-            var v1 = new GridLength(Properties.Settings.Default.mySrcWidth, GridUnitType.Pixel);
-            cldLeft.Width = v1;
-            v1 = new GridLength(Properties.Settings.Default.myOutHeight, GridUnitType.Pixel);
-            rwdBottom.Height = v1;
+            cldLeft.Width = new GridLength(Properties.Settings.Default.mySrcWidth, GridUnitType.Pixel);
+            rwdBottom.Height = new GridLength(Properties.Settings.Default.myOutHeight, GridUnitType.Pixel);
             dueDate = Properties.Settings.Default.myDueDate;
             myParity = Properties.Settings.Default.myParity;
             myLicense = Properties.Settings.Default.myLicense;
@@ -275,8 +273,7 @@ namespace DocxConverter
                                     localDirInfo.Create();
                                 ++imageCounter;
                                 string extension = imageInfo.ContentType.Split('/')[1].ToLower();
-                                System.Drawing.Imaging.ImageFormat imageFormat;
-                                imageFormat = null;
+                                System.Drawing.Imaging.ImageFormat imageFormat = null;
                                 if (extension == "png")
                                     imageFormat = System.Drawing.Imaging.ImageFormat.Png;
                                 else if (extension == "gif")
