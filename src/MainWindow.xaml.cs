@@ -236,7 +236,7 @@ namespace DocxConverter
                     memoryStream.Write(byteArray, 0, byteArray.Length);
                     using (WordprocessingDocument wDoc = WordprocessingDocument.Open(memoryStream, true))
                     {
-                        FileInfo wordFileName = new FileInfo(
+                        FileInfo htmlFileName = new FileInfo(
                             Path.GetDirectoryName(wordFile.Name) + DELIMITER +
                             Path.GetFileNameWithoutExtension(wordFile.Name) + ".html");
 
@@ -248,10 +248,10 @@ namespace DocxConverter
                                 throw new OpenXmlPowerToolsException("出力フォルダーが存在していません。");
                             }
                             // 引数で指定したフォルダーにHTMLを作成
-                            wordFileName = new FileInfo(Path.Combine(di.FullName, wordFileName.Name));
+                            htmlFileName = new FileInfo(Path.Combine(di.FullName, htmlFileName.Name));
                         }
 
-                        string imageDirectoryName = wordFileName.FullName.Substring(0, wordFileName.FullName.Length - 5) + "_files";
+                        string imageDirectoryName = htmlFileName.FullName.Substring(0, htmlFileName.FullName.Length - 5) + "_files";
                         int imageCounter = 0;
                         var pageTitle = wordFile.FullName;
                         var part = wDoc.CoreFilePropertiesPart;
@@ -352,7 +352,7 @@ namespace DocxConverter
                             strHtml, "\r\n      <br />", "<br />", System.Text.RegularExpressions.RegexOptions.Multiline);
 
                         string strResult;
-                        strResult = Path.GetFileName(wordFileName.FullName);
+                        strResult = Path.GetFileName(htmlFileName.FullName);
                         if (strHtml.IndexOf("border-bottom:double") >= 0)
                         {
                             strResult += "\t二重下線が含まれています。";
@@ -373,13 +373,13 @@ namespace DocxConverter
                         {
                             strResult += "\t取り消し線<strike>が含まれています。";
                         }
-                        if (strResult == Path.GetFileName(wordFileName.FullName))
+                        if (strResult == Path.GetFileName(htmlFileName.FullName))
                         {
                             strResult += ": 注意事項なし。";
                         }
 
                         System.Text.Encoding enc = System.Text.Encoding.GetEncoding("shift_jis");
-                        System.IO.File.WriteAllText(wordFileName.FullName, strHtml, enc);
+                        System.IO.File.WriteAllText(htmlFileName.FullName, strHtml, enc);
 
                         return strResult;
 
