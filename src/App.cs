@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace DocxConverter
 {
    /// <summary>
-   /// InputForm.xaml 的交互逻辑
+   /// InputForm.xaml の相互作用ロジック
    /// </summary>
    public partial class InputForm : Window
    {
@@ -27,7 +27,7 @@ namespace DocxConverter
    }
 
    /// <summary>
-   /// App.xaml 的交互逻辑
+   /// App.xaml の相互作用ロジック
    /// </summary>
    public partial class App : Application
    {
